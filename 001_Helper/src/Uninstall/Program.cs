@@ -191,8 +191,8 @@ namespace Uninstall
                                 {
                                     var fileName = delF.Substring(len);
                                     // Matching is exact and case-sensitive, and everything under
-                                    // Logs\ is left to the date rule below.
-                                    if (!fileName.StartsWith(@"Logs\") && !filesList.Contains(fileName))
+                                    // the Logs folder is left to the date rule below.
+                                    if (!fileName.StartsWith(InstallHelper.LogsFolder + Path.DirectorySeparatorChar) && !filesList.Contains(fileName))
                                     {
                                         delFiles.Add(delF);
                                     }
@@ -203,12 +203,12 @@ namespace Uninstall
                                 // Log names start with a yyyyMMdd date, so the cutoff is the date
                                 // one calendar month before today in the same form.
                                 var logDelDate = DateTime.Now.Date.AddMonths(-1).ToString("yyyyMMdd");
-                                var compDateTxt = logsDir + @"\" + logDelDate + ".";
+                                var compDateTxt = Path.Combine(logsDir, logDelDate + ".");
 
                                 foreach (var lf in logFiles)
                                 {
-                                    // Case-insensitive string comparison against
-                                    // "<logsDir>\<cutoff>." works as a date test: a log whose date
+                                    // Case-insensitive string comparison against the path of
+                                    // "<cutoff>." in logsDir works as a date test: a log whose date
                                     // prefix sorts before the cutoff is older than one month,
                                     // while the cutoff day's own logs compare greater and are
                                     // kept.
