@@ -235,10 +235,9 @@ namespace Update
                 this.updtControl1.lblText3.Content = "";
                 string verKey = "JTSScan Version:";
 
-                // Re-reads the local list after the update step and takes the text after the key.
-                // For the key followed by " 3.1", ver is " 3.1", because Trim runs before
-                // Substring and the leading space is kept.
-                string ver = File.ReadAllLines(Path.Combine(this.AppDir, "_repository.list")).FirstOrDefault(line => line.StartsWith(verKey)).Trim().Substring(verKey.Length);
+                // Re-reads the local list after the update step and takes the text after the key,
+                // trimmed: for the key followed by " 3.1", ver is "3.1".
+                string ver = File.ReadAllLines(Path.Combine(this.AppDir, "_repository.list")).FirstOrDefault(line => line.StartsWith(verKey)).Substring(verKey.Length).Trim();
 
                 // Deletes all uninstall entries before writing the new version through the same
                 // helper.
