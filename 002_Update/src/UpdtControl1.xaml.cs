@@ -43,7 +43,7 @@ namespace Update
                 using (var client = new WebClient())
                 {
                     lines = client.DownloadString(webApi + "/" + InstallHelper.RespositoryFile)
-                        .Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
+                        .Split('\r', '\n')
                         .Select(line => line.Trim()).Where(line => line.Length > 0).ToArray();
                 }
             }
