@@ -92,6 +92,19 @@ namespace Tests
         }
 
         [Fact]
+        public void ClearTmpKeepsTheInstalledFolderWhenTheStagedOneCannotBeMoved()
+        {
+            // /dev/shm is another volume than the temp folder, so the folder cannot be moved.
+            var tmpDir = Path.Combine("/dev/shm", Path.GetFileName(_root));
+            Write(Path.Combine(tmpDir, "Packages", "Core"), "data/new.txt");
+            var old = Write(_appDir, "data/old.txt");
+
+            Run("/clear_tmp", tmpDir);
+
+            Assert.True(File.Exists(old));
+        }
+
+        [Fact]
         public void ClearTmpPrunesNothingWhenTheListLacksTheScanner()
         {
             Directory.CreateDirectory(Path.Combine(_tmpDir, "Packages"));

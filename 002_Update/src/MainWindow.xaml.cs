@@ -307,6 +307,7 @@ namespace Update
             };
             backgroundProcess = new Process() { StartInfo = startInfo };
             backgroundProcess.Start();
+            backgroundProcess.Dispose();
         }
     }
 }

@@ -34,8 +34,11 @@ namespace Helper
         {
             // Opens the key writable only to read it; the null-conditional yields null when the
             // key does not exist.
-            var dir = (string)Registry.CurrentUser.OpenSubKey(AppUninstallKey, true)?.GetValue("InstallLocation");
-            return dir ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Fennotra Software", "FennotraTSScan");
+            using (var key = Registry.CurrentUser.OpenSubKey(AppUninstallKey, true))
+            {
+                var dir = (string)key?.GetValue("InstallLocation");
+                return dir ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Fennotra Software", "FennotraTSScan");
+            }
         }
     }
 

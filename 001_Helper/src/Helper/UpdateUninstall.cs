@@ -74,8 +74,10 @@ namespace Helper
                             {
                                 res.Add(InstallHelper.UNINSTALL_KEY + "\\" + s);
                             }
+                            registryKey.Close();
                         }
                     }
+                    uninstallsKey.Close();
                 }
             }
 
@@ -109,6 +111,7 @@ namespace Helper
                 key.SetValue("DisplayVersion", version, RegistryValueKind.String);
                 key.SetValue("EstimatedSize", du, RegistryValueKind.DWord);
             }
+            key.Close();
 
             // Description is set only on creation, while Name is rewritten every time to point at
             // the library in the current install folder.
@@ -119,6 +122,7 @@ namespace Helper
                 tskey.SetValue("Description", InstallHelper.AppName, RegistryValueKind.String);
             }
             tskey.SetValue("Name", Path.Combine(_appDir, InstallHelper.AppExe), RegistryValueKind.String);
+            tskey.Close();
         }
 
         /// <summary>

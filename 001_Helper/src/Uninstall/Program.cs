@@ -98,13 +98,31 @@ namespace Uninstall
                                 // Each staged folder replaces the installed folder of the same
                                 // name as a whole, so files present only in the old copy are lost.
                                 var toDirPath = Path.Combine(appDir, Path.GetFileName(d));
-                                if (Directory.Exists(toDirPath))
+                                var bakDirPath = toDirPath + "_bak";
+                                var replaced = Directory.Exists(toDirPath);
+                                if (replaced)
                                 {
                                     // Directory.Move fails when the target exists, so the old
-                                    // folder is removed first.
-                                    Directory.Delete(toDirPath, true);
+                                    // folder is moved aside first, and back again when the staged
+                                    // folder cannot be moved in, e.g. from another volume.
+                                    Directory.Move(toDirPath, bakDirPath);
                                 }
-                                Directory.Move(d, toDirPath);
+                                try
+                                {
+                                    Directory.Move(d, toDirPath);
+                                }
+                                catch (Exception)
+                                {
+                                    if (replaced)
+                                    {
+                                        Directory.Move(bakDirPath, toDirPath);
+                                    }
+                                    throw;
+                                }
+                                if (replaced)
+                                {
+                                    Directory.Delete(bakDirPath, true);
+                                }
                             }
                             catch (Exception ex)
                             {
@@ -112,8 +130,8 @@ namespace Uninstall
                                 _loggerUtility.Log(ex.StackTrace);
                             }
                         }
-                        // Files are handled after folders in each package; File.Move also fails on
-                        // an existing target, hence the delete before it.
+                        // Files are handled after folders in each package; the copy overwrites the
+                        // installed file only once the staged one can be read.
                         var files = Directory.GetFiles(packDir);
                         foreach (var f in files)
                         {
@@ -121,11 +139,7 @@ namespace Uninstall
                             try
                             {
                                 var toFilePath = Path.Combine(appDir, fileName);
-                                if (File.Exists(toFilePath))
-                                {
-                                    File.Delete(toFilePath);
-                                }
-                                File.Move(f, toFilePath);
+                                File.Copy(f, toFilePath, true);
                             }
                             catch (Exception ex)
                             {
@@ -312,12 +326,12 @@ namespace Uninstall
                             }
                         }
 
-                        // The short 8.3 form holds no spaces, which matters because the path is
-                        // passed to del without quotes.
+                        // The short 8.3 form is used where the volume has one; the path is quoted
+                        // because without 8.3 names the long form may hold spaces.
                         var shortPath = GetShortPathName(Path.Combine(appDir, "Uninstall.exe"));
                         // The ping to the loopback address acts as a delay of a few seconds,
                         // letting this process exit before del removes its executable.
-                        var arguments = string.Format("/c \"ping 127.0.0.1 -n 4 > nul & del /s /q {0}\"", shortPath);
+                        var arguments = string.Format("/c \"ping 127.0.0.1 -n 4 > nul & del /s /q \"{0}\"\"", shortPath);
                         // Starting the shell from the desktop folder keeps its working directory
                         // out of the install folder being removed.
                         StartProcess("cmd.exe", arguments, Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
@@ -450,6 +464,7 @@ namespace Uninstall
             };
 
             p.Start();
+            p.Dispose();
         }
 
     }
