@@ -27,7 +27,7 @@ namespace Helper
         /// Built at compile time from UNINSTALL_KEY and AppName, so it always points at the entry
         /// named after AppName.
         /// </summary>
-        public const string AppUninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\"+ AppName;
+        public const string AppUninstallKey = UNINSTALL_KEY + @"\" + AppName;
         public const string TerminalServerKey = @"Software\Microsoft\Terminal Server Client\Default\AddIns\JTCH01";
 
         public static string GetInstalledDirectory()
@@ -37,7 +37,7 @@ namespace Helper
             using (var key = Registry.CurrentUser.OpenSubKey(AppUninstallKey, true))
             {
                 var dir = (string)key?.GetValue("InstallLocation");
-                return dir ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Fennotra Software", "FennotraTSScan");
+                return dir ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Fennotra Software", FennotraAppDirectory);
             }
         }
     }

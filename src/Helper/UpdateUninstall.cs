@@ -101,9 +101,9 @@ namespace Helper
                 key.SetValue("DisplayName", InstallHelper.AppName, RegistryValueKind.String);
                 key.SetValue("InstallDate", DateTime.Now.ToString("yyyy-MM-dd HH:mm"), RegistryValueKind.String);
                 key.SetValue("InstallLocation", _appDir, RegistryValueKind.String);
-                key.SetValue("ModifyPath", "\"" + Path.Combine(_appDir, "Update.exe") + "\"", RegistryValueKind.String);
+                key.SetValue("ModifyPath", "\"" + Path.Combine(_appDir, InstallHelper.UpdateExe) + "\"", RegistryValueKind.String);
                 key.SetValue("Publisher", "Fennotra Construction Software Inc.", RegistryValueKind.String);
-                key.SetValue("UninstallString", "\"" + Path.Combine(_appDir, "Uninstall.exe") + "\"", RegistryValueKind.String);
+                key.SetValue("UninstallString", "\"" + Path.Combine(_appDir, InstallHelper.UninstallerExe) + "\"", RegistryValueKind.String);
                 key.SetValue("EstimatedSize", du, RegistryValueKind.DWord);
             }
             else

@@ -41,7 +41,7 @@ namespace Uninstall
         [DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         static extern int GetShortPathName([MarshalAs(UnmanagedType.LPTStr)]string path, [MarshalAs(UnmanagedType.LPTStr)]StringBuilder shortPath, int shortPathLength);
 
-        static List<string> PostUpdateFiles = new List<string> { "Update.exe", "FileCoder.dll", "autoupdate.bat" };
+        static List<string> PostUpdateFiles = new List<string> { InstallHelper.UpdateExe, "FileCoder.dll", "autoupdate.bat" };
         static LoggerUtility _loggerUtility { get; set; }
 
         static void Main(string[] args)
@@ -62,7 +62,7 @@ namespace Uninstall
                 // Versions are read from the folder this executable runs from, which need not be
                 // appDir.
                 var currentExe = Assembly.GetExecutingAssembly().Location;
-                var updateEx = Path.Combine(Path.GetDirectoryName(currentExe), "Update.exe");
+                var updateEx = Path.Combine(Path.GetDirectoryName(currentExe), InstallHelper.UpdateExe);
                 var uninstallVersion = FileVersionInfo.GetVersionInfo(currentExe).FileVersion;
                 if (File.Exists(updateEx))
                 {
@@ -155,7 +155,7 @@ namespace Uninstall
                         // an earlier call skips the later ones.
                         GrantDirAccess(appDir, FileSystemRights.ReadAndExecute);
                         GrantDirAccess(Path.Combine(appDir, InstallHelper.LogsFolder), FileSystemRights.FullControl);
-                        GrantFileAccess(Path.Combine(appDir, "FennotraTSScan.dll"), FileSystemRights.FullControl);
+                        GrantFileAccess(Path.Combine(appDir, InstallHelper.AppExe), FileSystemRights.FullControl);
                     }
                     catch (Exception ex)
                     {
@@ -182,13 +182,13 @@ namespace Uninstall
                     {
                         // The list holds install-relative paths that belong to the install;
                         // anything else found under appDir is a delete candidate.
-                        var repofilesPath = Path.Combine(appDir, "_repofiles.list");
+                        var repofilesPath = Path.Combine(appDir, InstallHelper.RepoFileList);
                         if (File.Exists(repofilesPath))
                         {
                             var filesList = File.ReadAllLines(repofilesPath).ToList();
                             // These names are added to the kept set so they survive the pruning
                             // even though the list does not contain them.
-                            filesList.AddRange(new List<string>() { "7zDec.exe", "_repository.list", "update_date.txt", "FennotraTSScan_bak.dll", "wia.lock", "wia.disabled" });
+                            filesList.AddRange(new List<string>() { "7zDec.exe", InstallHelper.RespositoryFile, "update_date.txt", "FennotraTSScan_bak.dll", "wia.lock", "wia.disabled" });
 
                             // Pruning runs only when the list mentions jb_scanner_tw32.exe;
                             // otherwise no file is deleted here.
@@ -314,7 +314,7 @@ namespace Uninstall
                             {
                                 // Uninstall.exe is skipped because it is the running process; it
                                 // is removed by the delayed shell command below.
-                                if (!f.EndsWith("Uninstall.exe"))
+                                if (!f.EndsWith(InstallHelper.UninstallerExe))
                                 {
                                     File.Delete(f);
                                 }
@@ -328,7 +328,7 @@ namespace Uninstall
 
                         // The short 8.3 form is used where the volume has one; the path is quoted
                         // because without 8.3 names the long form may hold spaces.
-                        var shortPath = GetShortPathName(Path.Combine(appDir, "Uninstall.exe"));
+                        var shortPath = GetShortPathName(Path.Combine(appDir, InstallHelper.UninstallerExe));
                         // The ping to the loopback address acts as a delay of a few seconds,
                         // letting this process exit before del removes its executable.
                         var arguments = string.Format("/c \"ping 127.0.0.1 -n 4 > nul & del /s /q \"{0}\"\"", shortPath);
@@ -437,7 +437,7 @@ namespace Uninstall
         private static void StartUpdateExe(string appDir)
         {
             _loggerUtility.Log($"StartUpdateExe : {appDir} : {true}");
-            var updateExePath = Path.Combine(appDir, "Update.exe");
+            var updateExePath = Path.Combine(appDir, InstallHelper.UpdateExe);
             if (File.Exists(updateExePath))
             {
                 StartProcess(updateExePath, "/restart", appDir);

@@ -67,7 +67,7 @@ namespace Update
                 this.Left = -this.Width;
             }
             DoEvents();
-            this.TmpDir = Path.Combine(Path.GetTempPath(), "~TSScan~Tmp");
+            this.TmpDir = Path.Combine(Path.GetTempPath(), InstallHelper.TmpDir);
             this.LocalRepoList = new List<string>();
             _ = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
 
@@ -108,7 +108,7 @@ namespace Update
                         _loggerUtility.Log("Args -> " + arg);
                     }
 
-                    var repoList = Path.Combine(this.AppDir, "_repository.list");
+                    var repoList = Path.Combine(this.AppDir, InstallHelper.RespositoryFile);
                     if (File.Exists(repoList))
                     {
                         foreach (string repo in File.ReadAllLines(repoList))
@@ -237,7 +237,7 @@ namespace Update
 
                 // Re-reads the local list after the update step and takes the text after the key,
                 // trimmed: for the key followed by " 3.1", ver is "3.1".
-                string ver = File.ReadAllLines(Path.Combine(this.AppDir, "_repository.list")).FirstOrDefault(line => line.StartsWith(verKey)).Substring(verKey.Length).Trim();
+                string ver = File.ReadAllLines(Path.Combine(this.AppDir, InstallHelper.RespositoryFile)).FirstOrDefault(line => line.StartsWith(verKey)).Substring(verKey.Length).Trim();
 
                 // Deletes all uninstall entries before writing the new version through the same
                 // helper.
@@ -275,7 +275,7 @@ namespace Update
         /// </summary>
         private void Window_Closing(object sender, CancelEventArgs e)
         {
-            var script = Path.Combine(this.AppDir, "Uninstall.exe");
+            var script = Path.Combine(this.AppDir, InstallHelper.UninstallerExe);
              
             if (File.Exists(script))
             {
