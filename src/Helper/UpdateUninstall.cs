@@ -91,7 +91,7 @@ namespace Helper
         public void UpdateVersion(string version)
         {
             // Size in whole kilobytes, e.g. 5,242,880 bytes across the tree give 5120.
-            long du = (DirSize(new DirectoryInfo(_appDir)))/1024;
+            long du = DirSize(new DirectoryInfo(_appDir)) / 1024;
 
             var key = Registry.CurrentUser.OpenSubKey(InstallHelper.AppUninstallKey, true);
             if (key == null)

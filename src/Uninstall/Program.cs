@@ -42,7 +42,7 @@ namespace Uninstall
         static extern int GetShortPathName([MarshalAs(UnmanagedType.LPTStr)]string path, [MarshalAs(UnmanagedType.LPTStr)]StringBuilder shortPath, int shortPathLength);
 
         static List<string> PostUpdateFiles = new List<string> { InstallHelper.UpdateExe, "FileCoder.dll", "autoupdate.bat" };
-        static LoggerUtility _loggerUtility { get; set; }
+        static LoggerUtility _loggerUtility;
 
         static void Main(string[] args)
         {
@@ -62,11 +62,11 @@ namespace Uninstall
                 // Versions are read from the folder this executable runs from, which need not be
                 // appDir.
                 var currentExe = Assembly.GetExecutingAssembly().Location;
-                var updateEx = Path.Combine(Path.GetDirectoryName(currentExe), InstallHelper.UpdateExe);
+                var updateExe = Path.Combine(Path.GetDirectoryName(currentExe), InstallHelper.UpdateExe);
                 var uninstallVersion = FileVersionInfo.GetVersionInfo(currentExe).FileVersion;
-                if (File.Exists(updateEx))
+                if (File.Exists(updateExe))
                 {
-                    var updateVersion = FileVersionInfo.GetVersionInfo(updateEx).FileVersion;
+                    var updateVersion = FileVersionInfo.GetVersionInfo(updateExe).FileVersion;
                     // Any mismatch in FileVersion, not only a newer one, marks the updater for
                     // restart; if Update.exe is absent the flag stays false.
                     restartUpdater = uninstallVersion != updateVersion;
@@ -261,7 +261,7 @@ namespace Uninstall
                     // programs cannot keep starting each other.
                     if (args.Length > 2 && args[2] == "/restart")
                     {
-                        _loggerUtility.Log($"Updater has been restarted");
+                        _loggerUtility.Log("Updater has been restarted");
                         restartUpdater = false;// Pass this flag to indicate do not trigger updater 
                     }
 
@@ -270,7 +270,7 @@ namespace Uninstall
                         _loggerUtility.Log($"Restart updater : {appTempDir} : {restartUpdater}");
                         if (!String.IsNullOrEmpty(appDir))
                         {
-                            _loggerUtility.Log($"Restart");
+                            _loggerUtility.Log("Restart");
                             // Update.exe is launched with "/restart" and appDir as working
                             // directory.
                             StartUpdateExe(appDir);
@@ -412,12 +412,12 @@ namespace Uninstall
         /// Files take a plain allow rule with no inheritance flags; the file must exist or reading
         /// its ACL throws.
         /// </summary>
-        private static void GrantFileInfoAccess(FileInfo dInfo, FileSystemRights fsr)
+        private static void GrantFileInfoAccess(FileInfo fInfo, FileSystemRights fsr)
         {
-            FileSecurity dSecurity = dInfo.GetAccessControl();
+            FileSecurity fSecurity = fInfo.GetAccessControl();
 
-            dSecurity.AddAccessRule(new FileSystemAccessRule(CurrentUserSid(), fsr, AccessControlType.Allow));
-            dInfo.SetAccessControl(dSecurity);
+            fSecurity.AddAccessRule(new FileSystemAccessRule(CurrentUserSid(), fsr, AccessControlType.Allow));
+            fInfo.SetAccessControl(fSecurity);
         }
 
         /// <summary>
@@ -436,7 +436,7 @@ namespace Uninstall
         /// </summary>
         private static void StartUpdateExe(string appDir)
         {
-            _loggerUtility.Log($"StartUpdateExe : {appDir} : {true}");
+            _loggerUtility.Log($"StartUpdateExe : {appDir} : True");
             var updateExePath = Path.Combine(appDir, InstallHelper.UpdateExe);
             if (File.Exists(updateExePath))
             {
