@@ -16,7 +16,6 @@ namespace Update
     using System.IO;
     using System.Linq;
     using System.Windows;
-    using System.Windows.Controls;
     using Helper;
 
      
@@ -69,7 +68,6 @@ namespace Update
             DoEvents();
             this.TmpDir = Path.Combine(Path.GetTempPath(), InstallHelper.TmpDir);
             this.LocalRepoList = new List<string>();
-            _ = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
 
             this.AppDir = InstallHelper.GetInstalledDirectory();
 
@@ -118,13 +116,11 @@ namespace Update
                     }
                 }
 
-                // First throws if the grid holds no UpdtControl1.
-                var control1 = (UpdtControl1)this.MainGrid.Children.Cast<UIElement>().First(elem => elem is UpdtControl1);
-                control1.Init(this);
+                this.updtControl1.Init(this);
 
                 this.DoEvents();
-                this.ServerRepoList = control1.GetServerRepoList();
-                var control1Loaded = control1.SetServerVersion();
+                this.ServerRepoList = this.updtControl1.GetServerRepoList();
+                var control1Loaded = this.updtControl1.SetServerVersion();
                 // Next is enabled only when the server version was loaded.
                 this.btnNext.IsEnabled = control1Loaded;
                 this.DoEvents();
@@ -182,27 +178,26 @@ namespace Update
 
         private void NextStep()
         {
-            var label = (Label)this.MainGrid.FindName("lblHeader");
             this.updtControl1.Visibility = Visibility.Hidden;
             this.updtControl2.Visibility = Visibility.Visible;
 
-            label.Content = "Updating FennotraTSScan";
+            this.lblHeader.Content = "Updating FennotraTSScan";
             this.btnNext.IsEnabled = false;
             // Source tag for lines before any "#name#" header, and for a header with no word
             // characters.
-            var tmpSource = "JTSScan";
-            var tmpText = new List<string>();
+            var source = "JTSScan";
+            var missingItems = new List<string>();
             // Example: for server lines "#Core#", "pkgA", "pkgB" and "Core Version: 2", with
-            // "pkgA" in the local list, tmpText ends up as ["Core|pkgB"]; lines containing
+            // "pkgA" in the local list, missingItems ends up as ["Core|pkgB"]; lines containing
             // "Version:" are never queued.
             foreach (var line in this.ServerRepoList)
             {
                 if (line.StartsWith("#"))
                 {
-                    tmpSource = System.Text.RegularExpressions.Regex.Match(line, $@"#(\w+)#")?.Groups[1]?.Value;
-                    if (string.IsNullOrEmpty(tmpSource))
+                    source = System.Text.RegularExpressions.Regex.Match(line, @"#(\w+)#").Groups[1].Value;
+                    if (string.IsNullOrEmpty(source))
                     {
-                        tmpSource = "JTSScan";
+                        source = "JTSScan";
                     }
                 }
                 else
@@ -211,7 +206,7 @@ namespace Update
                     {
                         if (!line.Contains("Version:"))
                         {
-                            tmpText.Add(tmpSource + "|" + line);
+                            missingItems.Add(source + "|" + line);
                         }
                     }
                 }
@@ -220,14 +215,14 @@ namespace Update
             var result = true;
             // The update call is skipped when RepoUrl is empty or nothing is missing, which leaves
             // result true so the success path still records the version.
-            if (this.RepoUrl.Any() && tmpText.Any())
+            if (this.RepoUrl.Any() && missingItems.Any())
             {
-                result = this.updtControl2.PerformUpdate(this, this.AppDir, tmpText);
+                result = this.updtControl2.PerformUpdate(this, this.AppDir, missingItems);
             }
 
             this.updtControl2.Visibility = Visibility.Hidden;
             this.updtControl1.Visibility = Visibility.Visible;
-            label.Content = "Click Finish to exit the FennotraTSScan Update Wizard";
+            this.lblHeader.Content = "Click Finish to exit the FennotraTSScan Update Wizard";
             if (result)
             {
                 this.updtControl1.lblText1.Content = "Click Finish to exit the FennotraTSScan Update Wizard.";
@@ -241,7 +236,7 @@ namespace Update
 
                 // Deletes all uninstall entries before writing the new version through the same
                 // helper.
-                Helper.UpdateUninstall u = new UpdateUninstall(this.AppDir);
+                var u = new UpdateUninstall(this.AppDir);
                 u.DeleteAllUninstalls();
                 u.UpdateVersion(ver);
             }
@@ -252,8 +247,7 @@ namespace Update
                 this.updtControl1.lblText3.Content = " Please see log in installation folder and/or try update again.";
             }
 
-            var btnClose = (Button)this.MainGrid.FindName("btnClose");
-            btnClose.Content = "Finish";
+            this.btnClose.Content = "Finish";
             this.btnNext.Visibility = Visibility.Hidden;
 
             // In automatic mode the window closes itself once the result is set, which fires
@@ -275,15 +269,15 @@ namespace Update
         /// </summary>
         private void Window_Closing(object sender, CancelEventArgs e)
         {
-            var script = Path.Combine(this.AppDir, InstallHelper.UninstallerExe);
+            var uninstallExe = Path.Combine(this.AppDir, InstallHelper.UninstallerExe);
              
-            if (File.Exists(script))
+            if (File.Exists(uninstallExe))
             {
                 var restart = this.IsRestarted ? "/restart" : "";
                 // Quotes the temp folder path so a path with spaces reaches Uninstall.exe as one
                 // argument.
                 var args = "/clear_tmp \"" + this.TmpDir + "\" " + restart;
-                this.StartProcess(script, args, this.AppDir);
+                this.StartProcess(uninstallExe, args, this.AppDir);
             }
         }
 
@@ -293,10 +287,7 @@ namespace Update
         /// </summary>
         private void StartProcess(string cmd, string args, string workingDir)
         {
-            ProcessStartInfo startInfo;
-            Process backgroundProcess;
-
-            startInfo = new ProcessStartInfo
+            var startInfo = new ProcessStartInfo
             {
                 CreateNoWindow = true,
                 UseShellExecute = false,
@@ -305,7 +296,7 @@ namespace Update
                 WorkingDirectory = workingDir,
                 Arguments = args
             };
-            backgroundProcess = new Process() { StartInfo = startInfo };
+            var backgroundProcess = new Process() { StartInfo = startInfo };
             backgroundProcess.Start();
             backgroundProcess.Dispose();
         }
