@@ -194,11 +194,7 @@ namespace Update
             {
                 if (line.StartsWith("#"))
                 {
-                    source = System.Text.RegularExpressions.Regex.Match(line, @"#(\w+)#").Groups[1].Value;
-                    if (string.IsNullOrEmpty(source))
-                    {
-                        source = "JTSScan";
-                    }
+                    source = UpdtControl1.SourceOf(line);
                 }
                 else
                 {

@@ -17,6 +17,7 @@ namespace Update
     public partial class UpdtControl1 : UserControl
     {
         private const string VersionKey = "JTSScan Version:";
+        private const string DefaultSource = "JTSScan";
         private MainWindow _window;
 
         public UpdtControl1()
@@ -52,8 +53,8 @@ namespace Update
                 return new string[0];
             }
 
-            var sources = lines.Where(line => line.StartsWith("#")).Select(line => Regex.Match(line, @"#(\w+)#").Groups[1].Value);
-            foreach (var source in sources.Where(s => s.Length > 0).Concat(new[] { "JTSScan" }))
+            var sources = lines.Where(line => line.StartsWith("#")).Select(SourceOf);
+            foreach (var source in sources.Concat(new[] { DefaultSource }))
             {
                 _window.RepoUrl[source] = webApi + "/" + source;
             }
@@ -78,6 +79,16 @@ namespace Update
             lblText2.Content = "Installed version: " + (FindVersion(_window.LocalRepoList) ?? "none");
             lblText3.Content = "Click Next to update FennotraTSScan.";
             return true;
+        }
+
+        /// <summary>
+        /// The source that a "#name#" line starts, the default one for a header without a name;
+        /// MainWindow tags the packages below the header with it.
+        /// </summary>
+        internal static string SourceOf(string header)
+        {
+            var source = Regex.Match(header, @"#(\w+)#").Groups[1].Value;
+            return source.Length > 0 ? source : DefaultSource;
         }
 
         private static string FindVersion(IEnumerable<string> lines)
